@@ -1,0 +1,26 @@
+using SyvaRo.WinUI;
+using Microsoft.UI.Xaml;
+
+namespace SyvaRo.WinUI
+{
+    /// <summary>
+    /// Provides application-specific behavior to supplement the default Application class.
+    /// </summary>
+    public partial class App : MauiWinUIApplication
+    {
+        /// <summary>
+        /// Initializes the singleton application object.  This is the first line of authored code
+        /// executed, and as such is the logical equivalent of main() or WinMain().
+        /// </summary>
+        public App()
+        {
+            this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// MAUI calls this to build the shared app, so all service and page setup belongs in
+        /// MauiProgram rather than here.
+        /// </summary>
+        protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+    }
+}
