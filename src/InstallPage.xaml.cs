@@ -75,7 +75,7 @@ namespace SyvaRo
         public InstallPage(IFolderPicker pickFolder)
         {
             InitializeComponent();
-            AppLogger.LogInfo("#### Open Install Page");
+            Shared.AppLogger.LogInfo("#### Open Install Page");
             _pickFolder = pickFolder;
             LoadStep();
         }
@@ -98,23 +98,23 @@ namespace SyvaRo
             switch (_currentStep)
             {
                 case 0:
-                    AppLogger.LogInfo("Install step: Legal");
+                    Shared.AppLogger.LogInfo("Install step: Legal");
                     MakeEula();
                     break;
                 case 1:
-                    AppLogger.LogInfo("Install step: Install Plugin");
+                    Shared.AppLogger.LogInfo("Install step: Install Plugin");
                     MakeInstallPlugin();
                     break;
                 case 2:
-                    AppLogger.LogInfo("Install step: Link to Blender");
+                    Shared.AppLogger.LogInfo("Install step: Link to Blender");
                     MakeLinks();
                     break;
                 case 3:
-                    AppLogger.LogInfo("Install step: Profile");
+                    Shared.AppLogger.LogInfo("Install step: Profile");
                     MakeProfiles();
                     break;
                 case 4:
-                    AppLogger.LogInfo("Install step: Icons");
+                    Shared.AppLogger.LogInfo("Install step: Icons");
                     MakeIcons();
                     break;
             }
@@ -285,7 +285,7 @@ namespace SyvaRo
                 {
                     buttonNext.IsEnabled = true;
                     isAgreedToEula = true;
-                    AppLogger.LogInfo("User agreed to EULA");
+                    Shared.AppLogger.LogInfo("User agreed to EULA");
                 }
                 else
                 {

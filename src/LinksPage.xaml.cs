@@ -1,6 +1,5 @@
 using SyvaRo.Models;
 using System.Drawing;
-using static SyvaRo.Models.DesktopComms;
 using Image = Microsoft.Maui.Controls.Image;
 
 namespace SyvaRo;

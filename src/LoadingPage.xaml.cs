@@ -240,6 +240,7 @@ OS: {Shared.platform}
                         // Runs only after the shared data is assigned, because the plugin data is
                         // filled from it.
                         SetPluginData();
+                        await Shared.PreloadImages();
 
                         return true;
                     }

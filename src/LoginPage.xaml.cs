@@ -16,7 +16,7 @@ public partial class LoginPage : ContentPage
     {
         InitializeComponent();
 
-        AppLogger.LogInfo("#### Open Login Page");
+        Shared.AppLogger.LogInfo("#### Open Login Page");
         _usersService = new UsersService();
     }
 
@@ -138,11 +138,11 @@ public partial class LoginPage : ContentPage
 
             if (loginResult.Success)
             {
-                AppLogger.LogInfo("Successful user login with email " + loginResult.UserEmail + ".");
+                Shared.AppLogger.LogInfo("Successful user login with email " + loginResult.UserEmail + ".");
 
                 // Used only for the log line.
                 string memberLevel = loginResult.IsPro ? "PRO" : "LITE";
-                AppLogger.LogInfo("Account Type: " + memberLevel + ".");
+                Shared.AppLogger.LogInfo("Account Type: " + memberLevel + ".");
 
                 // Save Session Token  
                 config.Session = EncryptString(loginResult.SessionToken);
@@ -191,7 +191,7 @@ public partial class LoginPage : ContentPage
                 if (isDebug)
                     Trace.WriteLine(loginResult.Message ?? "");
 
-                AppLogger.LogError("User Logged In Failed: " + (loginResult.Message ?? ""));
+                Shared.AppLogger.LogError("User Logged In Failed: " + (loginResult.Message ?? ""));
                 await DisplayAlert("User login In", loginResult.Message ?? "", "OK");
             }
         }
@@ -200,7 +200,7 @@ public partial class LoginPage : ContentPage
             if (isDebug)
                 Trace.WriteLine($"Login Exception: {ex}");
 
-            AppLogger.LogError($"User login In Failed: {ex}");
+            Shared.AppLogger.LogError($"User login In Failed: {ex}");
             await DisplayAlert("User Logged In", "Login process error: " + ex.Message, "OK");
         }
         finally
@@ -228,11 +228,11 @@ public partial class LoginPage : ContentPage
         {
             // Opens in the system browser. A failure is logged and shown to the user.
             await Launcher.OpenAsync(new Uri("https://ralnevik.example/membership-login/password-reset/"));
-            AppLogger.LogInfo("Open Password Reset Link.");
+            Shared.AppLogger.LogInfo("Open Password Reset Link.");
         }
         catch (Exception ex)
         {
-            AppLogger.LogInfo("Open Password Reset Link Error:" + ex.Message);
+            Shared.AppLogger.LogInfo("Open Password Reset Link Error:" + ex.Message);
             await DisplayAlert("Error", "Could not open the reset link. Please try again later.", "OK");
         }
     }
@@ -242,11 +242,11 @@ public partial class LoginPage : ContentPage
         try
         {
             await Launcher.OpenAsync(new Uri("https://ralnevik.example/membership-join/membership-registration/"));
-            AppLogger.LogInfo("Open Registration Link.");
+            Shared.AppLogger.LogInfo("Open Registration Link.");
         }
         catch (Exception ex)
         {
-            AppLogger.LogInfo("Open Registration Link Error:" + ex.Message);
+            Shared.AppLogger.LogInfo("Open Registration Link Error:" + ex.Message);
             await DisplayAlert("Error", "Could not open the registration link. Please try again later.", "OK");
         }
     }

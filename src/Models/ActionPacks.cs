@@ -2,6 +2,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.Shapes;
 using System.IO;
+using Path = System.IO.Path;
 
 namespace SyvaRo.Models
 {
@@ -9,17 +10,19 @@ namespace SyvaRo.Models
     {
         /// <summary>
         /// Rebuilds every pack card from Shared.BlenderJsonData. The layout is cleared first so
-        /// that repeated calls never duplicate cards. When the data or its ActionPacks list is
-        /// null, the layout is left empty.
+        /// that repeated calls never duplicate cards. When the data or the list to show (action
+        /// packs by default, or the extras) is null, the layout is left empty.
         /// </summary>
-        public static void MakeList(FlexLayout flex)
+        public static void MakeList(FlexLayout flex) => MakeList(flex, Shared.BlenderJsonData?.ActionPacks);
+
+        public static void MakeList(FlexLayout flex, List<DownloadData> items)
         {
             flex.Clear();
             if (Shared.BlenderJsonData != null)
             {
-                if (Shared.BlenderJsonData?.ActionPacks != null)
+                if (items != null)
                 {
-                    foreach (DownloadData ap in Shared.BlenderJsonData.ActionPacks)
+                    foreach (DownloadData ap in items)
                     {
                         // Master Holder
                         var MainHolder = new Border

@@ -46,12 +46,12 @@ namespace SyvaRo.Models
         // set available Legacy Plugin Data
         public void SetAvailablePluginData()
         {
-            if (SyvaRo.Shared.BlenderJsonData?.Plugins != null &&
-                SyvaRo.Shared.BlenderJsonData.Plugins.Any())
+            if (Shared.BlenderJsonData?.Plugins != null &&
+                Shared.BlenderJsonData.Plugins.Any())
             {
                 // The highest version wins. Available is left unchanged when the list is empty or
                 // missing.
-                var latestPlugin = SyvaRo.Shared.BlenderJsonData.Plugins
+                var latestPlugin = Shared.BlenderJsonData.Plugins
                     .OrderByDescending(p => VersionToSortable(p.Version))
                     .First();
 
@@ -60,7 +60,7 @@ namespace SyvaRo.Models
                     Name = latestPlugin.Name,
                     Type = latestPlugin.Type,
                     Version = latestPlugin.Version,
-                    File = $"{SyvaRo.Shared.contentUrl}{latestPlugin.File}",
+                    File = $"{Shared.contentUrl}{latestPlugin.File}",
                     Description = latestPlugin.Description
                 };
             }
@@ -69,11 +69,11 @@ namespace SyvaRo.Models
         // Set current Legacy Plugin Data 
         public void SetCurrentPluginData()
         {
-            if (!string.IsNullOrEmpty(SyvaRo.Shared.streamDeckAppDataPath_ralnevikPlugin) &&
-                Directory.Exists(SyvaRo.Shared.streamDeckAppDataPath_ralnevikPlugin))
+            if (!string.IsNullOrEmpty(Shared.streamDeckAppDataPath_ralnevikPlugin) &&
+                Directory.Exists(Shared.streamDeckAppDataPath_ralnevikPlugin))
             {
                 // Load the JSON file
-                var manifestPath = Path.Combine(SyvaRo.Shared.streamDeckAppDataPath_ralnevikPlugin, "manifest.json");
+                var manifestPath = Path.Combine(Shared.streamDeckAppDataPath_ralnevikPlugin, "manifest.json");
 
                 if (File.Exists(manifestPath))
                 {
@@ -119,12 +119,12 @@ namespace SyvaRo.Models
             // whatever the last PopulateData left.
             this.PopulateData();
 
-            return Directory.Exists(SyvaRo.Shared.streamDeckAppDataPath_ralnevikPlugin) && CompareVersions(Current.Version, Available.Version) == 0;
+            return Directory.Exists(Shared.streamDeckAppDataPath_ralnevikPlugin) && CompareVersions(Current.Version, Available.Version) == 0;
         }
 
         public bool IsUpdateAvailable()
         {
-            if (Directory.Exists(SyvaRo.Shared.streamDeckAppDataPath_ralnevikPlugin))
+            if (Directory.Exists(Shared.streamDeckAppDataPath_ralnevikPlugin))
             {
                 return CompareVersions(Current?.Version, Available?.Version) < 0;
             }

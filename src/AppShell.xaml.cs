@@ -1,0 +1,9 @@
+namespace SyvaRo;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}
