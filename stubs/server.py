@@ -8,8 +8,9 @@
   /wp-json/vendor-users/v1/, with the users of stubs/data/users.json. Each login gets a new random
   session token. It knows no payments: nobody is a PRO member, and a trial is always refused.
 
-Usage: server.py [--port N]   (0, the default, takes a free port; the first line printed is
-"PORT <n>").
+Usage: server.py [--port N] [--sessions FILE]
+--port 0, the default, takes a free port; the first line printed is "PORT <n>". With --sessions
+the sessions are kept in FILE, so that they outlive the server as the real service's do.
 """
 import io
 import json
@@ -27,6 +28,16 @@ API = "/wp-json/vendor-users/v1/"
 with open(os.path.join(DATA, "users.json"), encoding="utf-8") as f:
     USERS = {u["user_email"].lower(): u for u in json.load(f)}
 SESSIONS = {}  # session token -> user email
+SESSIONS_FILE = sys.argv[sys.argv.index("--sessions") + 1] if "--sessions" in sys.argv else None
+if SESSIONS_FILE and os.path.isfile(SESSIONS_FILE):
+    with open(SESSIONS_FILE, encoding="utf-8") as f:
+        SESSIONS = json.load(f)
+
+
+def save_sessions():
+    if SESSIONS_FILE:
+        with open(SESSIONS_FILE, "w", encoding="utf-8") as f:
+            json.dump(SESSIONS, f)
 
 
 def zip_folder(folder):
@@ -86,6 +97,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send(401, {"success": False, "message": "Invalid email or password."})
             token = secrets.token_hex(16)
             SESSIONS[token] = email
+            save_sessions()
             return self.send(200, user_answer(email, token, "Login successful."))
 
         if endpoint == "session_login":
@@ -97,6 +109,7 @@ class Handler(BaseHTTPRequestHandler):
         if endpoint == "logout":
             if SESSIONS.pop(body.get("session"), None) is None:
                 return self.send(401, {"success": False, "message": "Unknown session."})
+            save_sessions()
             return self.send(200, {"success": True, "message": "Logged out."})
 
         if endpoint == "activate_trial":

@@ -74,8 +74,12 @@ public sealed class Host
         element.Handler = handler;
     }
 
-    /// <summary>Runs the UI thread's work, then shows the page the Shell went to, as a window would.</summary>
-    public void Settle(int idleMs = 300)
+    /// <summary>
+    /// Runs the UI thread's work until it has been idle for idleMs (animations such as FadeTo end
+    /// on a timer, so that is about a second), then shows the page the Shell went to, as a window
+    /// would.
+    /// </summary>
+    public void Settle(int idleMs = 1000)
     {
         for (int i = 0; i < 20; i++)
         {
@@ -162,8 +166,6 @@ public sealed class Host
         }
         return lines;
     }
-
-    public List<string> Texts() => Describe();
 
     // ---- Input ----
 
