@@ -36,7 +36,7 @@ public sealed class Host
     public static Host Start()
     {
         var host = new Host { Loop = new HostLoop(), Launcher = new HostLauncher() };
-        SynchronizationContext.SetSynchronizationContext(host.Loop);
+        host.Loop.Enter();
         DispatcherProvider.SetCurrent(new HostDispatcher(host.Loop));
 
         // MAUI 10 keeps these setters internal, for the platform's own start-up: reflection stands in.
@@ -167,7 +167,7 @@ public sealed class Host
         return lines;
     }
 
-    // ---- Input ----
+    // ---- Input: found now, done on the UI thread at the next Settle ----
 
     private T Find<T>(string nameOrText, Func<T, string> text) where T : Element
     {
@@ -182,9 +182,8 @@ public sealed class Host
     {
         var target = Find<View>(nameOrText, v => (v as Button)?.Text);
         if (!target.IsEnabled) throw new InvalidOperationException($"'{nameOrText}' is disabled");
-        if (target is Button button) button.SendClicked();
-        else if (target is ImageButton image) ((IButtonController)image).SendClicked();
-        else throw new InvalidOperationException($"'{nameOrText}' is not a button");
+        if (target is not IButtonController button) throw new InvalidOperationException($"'{nameOrText}' is not a button");
+        Loop.Post(_ => button.SendClicked(), null);
     }
 
     /// <summary>Taps the nearest element around the label that has a tap recognizer.</summary>
@@ -197,8 +196,9 @@ public sealed class Host
             if (tap != null)
             {
                 // SendTapped is internal: the platform's gesture handling calls it.
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(tap, new object[] { element, null });
+                var view = element;
+                Loop.Post(_ => typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(tap, new object[] { view, null }), null);
                 return;
             }
             element = element.Parent;
@@ -208,6 +208,7 @@ public sealed class Host
 
     public void Type(string entryName, string text)
     {
-        Find<Entry>(entryName, e => null).Text = text;
+        var entry = Find<Entry>(entryName, e => null);
+        Loop.Post(_ => entry.Text = text, null);
     }
 }

@@ -8,11 +8,14 @@ using Microsoft.Maui.Handlers;
 
 namespace SyvaRo.HeadlessHost;
 
-/// <summary>The UI thread: a queue of work that the host's thread runs in order.</summary>
+/// <summary>
+/// The UI thread: a queue of work that the thread which pumps it runs in order. That thread is the
+/// UI thread while it pumps, so that awaits in the app come back to the queue.
+/// </summary>
 public sealed class HostLoop : SynchronizationContext
 {
     private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> queue = new();
-    public int ThreadId { get; } = Environment.CurrentManagedThreadId;
+    public int ThreadId { get; private set; }
     public List<Exception> Errors { get; } = new();
 
     public override void Post(SendOrPostCallback d, object state) => queue.Add((d, state));
@@ -25,9 +28,16 @@ public sealed class HostLoop : SynchronizationContext
         done.Wait();
     }
 
+    public void Enter()
+    {
+        ThreadId = Environment.CurrentManagedThreadId;
+        SetSynchronizationContext(this);
+    }
+
     /// <summary>Runs queued work until none has come for idleMs, or until maxMs have passed.</summary>
     public void Pump(int idleMs = 300, int maxMs = 15000)
     {
+        Enter();
         var end = DateTime.UtcNow.AddMilliseconds(maxMs);
         while (DateTime.UtcNow < end && queue.TryTake(out var item, idleMs))
         {
