@@ -104,6 +104,8 @@ public class AppFixture : IDisposable
     {
         Console.SetIn(savedIn);
         SynchronizationContext.SetSynchronizationContext(savedContext);
+        try { Directory.Delete(HomeDir, true); }
+        catch (IOException) { } // the app's logger may still be writing there
     }
 
     private static string FindRepo()

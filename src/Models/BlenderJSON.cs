@@ -22,16 +22,6 @@ namespace SyvaRo.Models
         public string Page { get; set; } = string.Empty;
     }
 
-    public class ProfileData
-    {
-        public string Name { get; set; } = string.Empty;
-        public string Type { get; set; } = string.Empty;
-        public string Device { get; set; } = string.Empty;
-        public string Preview { get; set; } = string.Empty;
-        public string Page { get; set; } = string.Empty;
-        public string File { get; set; } = string.Empty;
-    }
-
     public class IconData
     {
         public string Name { get; set; } = string.Empty;
@@ -48,6 +38,14 @@ namespace SyvaRo.Models
         public string Preview { get; set; } = string.Empty;
         public string Page { get; set; } = string.Empty;
         public string File { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// A profile is a download for one device model (Mobile, Mini, Neo, MK2, Plus, XL).
+    /// </summary>
+    public class ProfileData : DownloadData
+    {
+        public string Device { get; set; } = string.Empty;
     }
 
     public class PluginData
