@@ -1,4 +1,4 @@
-// Stand-in for the Windows folder dialog (src/Platforms/Windows/FolderPicker.cs) in builds without
+// Stand-in for the Windows folder dialog (src/WinUI/FolderPicker.cs) in builds without
 // WinUI: it asks for the folder on the console. An empty line is a cancel.
 using SyvaRo.Services;
 

@@ -174,7 +174,7 @@ public sealed class Host
         var names = Names();
         var visible = VisibleElements(CurrentPage).OfType<T>().ToList();
         return visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == nameOrText)
-            ?? visible.FirstOrDefault(e => text(e) == nameOrText)
+            ?? visible.FirstOrDefault(e => text(e)?.Replace('\u00A0', ' ') == nameOrText)
             ?? throw new InvalidOperationException($"No {typeof(T).Name} '{nameOrText}' is shown");
     }
 
