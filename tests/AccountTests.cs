@@ -38,7 +38,7 @@ public class AccountTests : AppFixture
         Host.Type("EmailEntry", "demo@example.com");
         Host.Type("PasswordEntry", "wrong");
         Host.Click("LoginButton");
-        Host.Settle();
+        Assert.True(Host.WaitUntil(() => Host.Services.Alerts.Count > 0));
 
         Assert.Equal("User login In: Invalid email or password.", Assert.Single(Host.Services.Alerts));
         Assert.Equal("//LoginPage", Host.CurrentRoute);
@@ -64,7 +64,7 @@ public class AccountTests : AppFixture
         LogIn();
 
         Host.Click("Start Trial");
-        Host.Settle();
+        Assert.True(Host.WaitUntil(() => Host.Services.Alerts.Count > 0));
 
         Assert.Equal("Trial Activation: Trials cannot be activated: this sign-in stand-in has no billing.", Assert.Single(Host.Services.Alerts));
         Assert.True(Shows("[Start Trial]"));
