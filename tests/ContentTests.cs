@@ -58,9 +58,27 @@ public class ContentTests : AppFixture
     [Fact]
     public void Action_packs_and_extras_are_downloaded_and_shown_downloaded()
     {
+        Shared.BlenderJsonData.ActionPacks[0].Page = "actions/modeling";
         Host.Tap("Action Packs");
         Host.Settle();
         Assert.True(Shows("Modeling Actions"));
+
+        // A page that is no web address opens nothing, and breaks nothing.
+        var preview = Host.CurrentPage.GetVisualTreeDescendants().OfType<ImageButton>().Single(b => b.IsEnabled);
+        preview.Command.Execute(preview.CommandParameter);
+        Host.Settle();
+        Assert.Empty(Host.Loop.Errors);
+
+        // A download that fails is reported, and the card offers it again.
+        string contentUrl = Shared.contentUrl;
+        Shared.contentUrl += "missing/";
+        Host.Click("Download");
+        Assert.True(Host.WaitUntil(() => Host.Services.Alerts.Count > 0));
+        Assert.StartsWith("Download Failed: ", Assert.Single(Host.Services.Alerts));
+        Assert.True(Shows("[Download]"));
+        Assert.False(Shows("Item Downloaded"));
+
+        Shared.contentUrl = contentUrl;
         Host.Click("Download");
         Assert.True(Host.WaitUntil(() => Shows("Item Downloaded")));
         Assert.True(File.Exists(Path.Combine(Downloads, "Modeling_Actions.zip")));

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace SyvaRo.Tests;
 
-/// <summary>How UsersService reads the sign-in service's answers, against a listener of the
-/// test's own; and the login form's rules.</summary>
+/// <summary>How UsersService reads the sign-in service's answers and how a download ends, against
+/// a listener of the test's own; and the login form's rules.</summary>
 public class ServiceTests : AppFixture
 {
     [Fact]
@@ -37,6 +37,25 @@ public class ServiceTests : AppFixture
 
         Assert.False(result.Success);
         Assert.StartsWith("Network error during login", result.Message);
+    }
+
+    [Fact]
+    public async Task A_download_that_breaks_off_fails_and_leaves_no_file()
+    {
+        string url = $"http://127.0.0.1:{FreePort()}/";
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        string file = Path.Combine(HomeDir, "Modeling_Actions.zip");
+
+        var download = Shared.DownloadFileProgress(url + "actions/Modeling_Actions.zip", file, new ProgressBar());
+        var context = await listener.GetContextAsync();
+        context.Response.ContentLength64 = 1000;
+        context.Response.OutputStream.Write(new byte[100]);
+        context.Response.Abort();
+
+        await Assert.ThrowsAnyAsync<IOException>(() => download);
+        Assert.False(File.Exists(file));
     }
 
     [Theory]

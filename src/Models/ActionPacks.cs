@@ -110,17 +110,17 @@ namespace SyvaRo.Models
                             {
                                 if (page != null)
                                 {
-                                    // The Uri is built before the try, so only failures from
-                                    // OpenAsync are caught. Those are traced only when
+                                    // A page that is not an absolute address fails like one
+                                    // that cannot be opened. Failures are traced only when
                                     // Shared.isDebug is set.
-                                    Uri uri = new Uri(page);
                                     try
                                     {
+                                        Uri uri = new Uri(page);
                                         await Browser.Default.OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
                                     }
                                     catch
                                     {
-                                        if(Shared.isDebug) { System.Diagnostics.Trace.WriteLine($"Cannot open page: {uri}"); }
+                                        if(Shared.isDebug) { System.Diagnostics.Trace.WriteLine($"Cannot open page: {page}"); }
                                     }
                                 }
                             })
@@ -224,9 +224,13 @@ namespace SyvaRo.Models
                                     }
                                     catch (Exception err)
                                     {
-                                        // If the download throws, the button stays hidden and the
-                                        // bar stays shown. The error is only traced.
+                                        // If the download fails, the card goes back to its button
+                                        // and the user is told.
                                         if (Shared.isDebug) { System.Diagnostics.Trace.WriteLine("Error during download or execution: " + err.Message); }
+                                        clicked_buton.IsVisible = true;
+                                        progressBar.IsVisible = false;
+                                        infoText.IsVisible = false;
+                                        await Shell.Current.DisplayAlert("Download Failed", err.Message, "OK");
                                     }
                                     
                                 }

@@ -132,16 +132,16 @@ public class Icons
                         {
                             if (page != null)
                             {
-                                var uri = new Uri(page);
                                 try
                                 {
+                                    var uri = new Uri(page);
                                     await Browser.Default.OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
                                 }
                                 catch
                                 {
                                     if (Shared.isDebug)
-                                        System.Diagnostics.Trace.WriteLine($"Cannot open page: {uri}");
-                                    Shared.AppLogger.LogInfo($"Cannot open page: {uri}");
+                                        System.Diagnostics.Trace.WriteLine($"Cannot open page: {page}");
+                                    Shared.AppLogger.LogInfo($"Cannot open page: {page}");
                                 }
                             }
                         })
@@ -283,6 +283,10 @@ public class Icons
                                     if (Shared.isDebug)
                                         System.Diagnostics.Trace.WriteLine($"Download error: {ex.Message}");
                                     Shared.AppLogger.LogInfo($"Download error: {ex.Message}");
+                                    button.IsVisible = true;
+                                    progressBar.IsVisible = false;
+                                    infoText.IsVisible = false;
+                                    await Shell.Current.DisplayAlert("Download Failed", ex.Message, "OK");
                                 }
                             }
                             else

@@ -171,14 +171,14 @@ namespace SyvaRo.Models
                             {
                                 if (page != null)
                                 {
-                                    Uri uri = new Uri(page);
                                     try
                                     {
+                                        Uri uri = new Uri(page);
                                         await Browser.Default.OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
                                     }
                                     catch
                                     {
-                                        if (Shared.isDebug) Trace.WriteLine($"Cannot open page: {uri}");
+                                        if (Shared.isDebug) Trace.WriteLine($"Cannot open page: {page}");
                                     }
                                 }
                             })
@@ -324,6 +324,10 @@ namespace SyvaRo.Models
                                         catch (Exception ex)
                                         {
                                             if (Shared.isDebug) Trace.WriteLine("Error during download or execution: " + ex.Message);
+                                            buttonDownload.IsVisible = true;
+                                            progressBar.IsVisible = false;
+                                            infoText.IsVisible = false;
+                                            await Shell.Current.DisplayAlert("Download Failed", ex.Message, "OK");
                                         }
                                     }
                                     else

@@ -434,6 +434,7 @@ internal class Shared
 
     public static async Task DownloadFileProgress(string url, string localFilePath, ProgressBar progressBar)
     {
+        bool fileCreated = false;
         try
         {
             using HttpClient client = new HttpClient();
@@ -442,6 +443,7 @@ internal class Shared
 
             long totalBytes = response.Content.Headers.ContentLength ?? -1L;
             using FileStream localFileStream = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
+            fileCreated = true;
             using Stream contentStream = await response.Content.ReadAsStreamAsync();
             byte[] buffer = new byte[8192];
             int bytesRead;
@@ -461,6 +463,9 @@ internal class Shared
         {
             if (isDebug) Trace.WriteLine("Failed to download file: " + ex.Message);
             AppLogger.LogInfo("Failed to download file: " + ex.Message);
+            // A partly written file is removed, and the caller is told that the download failed.
+            if (fileCreated) File.Delete(localFilePath);
+            throw;
         }
     }
 }

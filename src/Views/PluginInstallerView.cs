@@ -61,14 +61,19 @@ namespace SyvaRo.Views
             infoLabel.Text = "Downloading...";
             infoLabel.IsVisible = true;
 
-            await Shared.DownloadFileProgress(url, filePath, progressBar);
-            progressBar.IsVisible = false;
-
-            if (!File.Exists(filePath))
+            try
+            {
+                await Shared.DownloadFileProgress(url, filePath, progressBar);
+            }
+            catch
             {
                 infoLabel.Text = "The download failed. Please check your internet connection and try again.";
                 installButton.IsVisible = true;
                 return;
+            }
+            finally
+            {
+                progressBar.IsVisible = false;
             }
 
             // Stream Deck opens .streamDeckPlugin files and installs them; the view waits for it.
