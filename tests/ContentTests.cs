@@ -120,6 +120,10 @@ public class ContentTests : AppFixture
         Assert.True(File.Exists(Path.Combine(PluginDir, Shared.pluginBlenderName, "__init__.py")));
         Assert.DoesNotContain(Shared.pluginBlenderName, File.ReadAllText(userpref));
         Assert.Empty(JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigFile)).Links);
+
+        // Without Blender's settings folder there is no version to list.
+        Directory.Delete(Path.Combine(AppData, "Blender Foundation"), true);
+        Assert.Empty(Links.GetLinks());
     }
 
     [Fact]

@@ -22,7 +22,7 @@ namespace SyvaRo.Models
             List<BlenderLinks> linksResults = new List<BlenderLinks>();
 
             // global links between plugin and blender installation
-            var blenderInstallFoldersPaths = Directory.GetDirectories(Shared.blenderAppDataPath);
+            var blenderInstallFoldersPaths = Directory.Exists(Shared.blenderAppDataPath) ? Directory.GetDirectories(Shared.blenderAppDataPath) : null;
 
             // check if some there are a version high enough
             if (blenderInstallFoldersPaths != null)
@@ -378,7 +378,7 @@ namespace SyvaRo.Models
 
                 // Blender is started headless and prints its version between "@@@" markers so it
                 // can be picked out of the rest of its console output.
-                var process = Process.Start(startInfo);
+                using var process = Process.Start(startInfo);
                 if (process == null)
                     return null;
 
@@ -486,7 +486,7 @@ namespace SyvaRo.Models
 
                 // On any other platform processInfo has no FileName, so Process.Start throws and
                 // the catch below reports it.
-                var process = Process.Start(processInfo);
+                using var process = Process.Start(processInfo);
                 if (process == null)
                 {
                     if (Shared.isDebug)
