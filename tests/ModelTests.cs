@@ -113,6 +113,22 @@ public class ModelTests : AppFixture
         Assert.Equal(new InstalledResource { Name = "Blender Icons", Description = "RalneVik", Version = "1.0", DirName = "blender.sdIconPack" }, icons);
     }
 
+    [Fact]
+    public async Task The_log_is_written_and_the_logger_shuts_down()
+    {
+        string log = Path.Combine(HomeDir, "log.txt");
+        File.WriteAllText(log, "earlier run");
+        var logger = new AppLogger();
+        await logger.Initialize(log);
+        logger.LogInfo("#### Open Loading Page");
+        for (int i = 0; i < 100 && !File.Exists(log); i++) await Task.Delay(50);
+
+        await logger.ShutdownAsync();
+
+        Assert.EndsWith("[INFO] #### Open Loading Page" + Environment.NewLine, File.ReadAllText(log));
+        Assert.DoesNotContain("earlier run", File.ReadAllText(log));
+    }
+
     private void WriteManifest(string folder, string item, string json)
     {
         string dir = Path.Combine(StreamDeckDir, folder, item);

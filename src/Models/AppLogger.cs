@@ -35,11 +35,11 @@ namespace SyvaRo.Models
             _maxLogFileSizeKB = maxLogFileSizeKB;
             _initialized = true;
 
+            // Clear the log file on startup, before the writer can append queued entries to it
+            await ClearLogFile();
+
             // Start the background logging task
             _loggingTask = Task.Run(() => ProcessLogQueueAsync(_cancellationTokenSource.Token));
-
-            // Clear the log file on startup
-            await ClearLogFile();
         }
 
         public void LogInfo(string message)
@@ -88,7 +88,8 @@ namespace SyvaRo.Models
                 }
                 else
                 {
-                    await Task.Delay(100, cancellationToken); // Wait before checking the queue again
+                    // Wait before checking the queue again; a cancel ends the wait and the loop
+                    await Task.Delay(100, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
             }
         }
