@@ -27,7 +27,7 @@ public class Icons
                     {
                         try
                         {
-                            JsonDocument? jsonDocument = JsonDocument.Parse(File.ReadAllText(manifestPath));
+                            using JsonDocument? jsonDocument = JsonDocument.Parse(File.ReadAllText(manifestPath));
                             JsonElement root = jsonDocument.RootElement;
 
                             // Extract values

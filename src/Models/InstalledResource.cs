@@ -54,7 +54,8 @@ namespace SyvaRo.Models
                             {
                                 // Read and parse the manifest.json file
                                 string jsonContent = File.ReadAllText(manifestFilePath);
-                                JsonElement manifestContent = JsonDocument.Parse(jsonContent).RootElement;
+                                using JsonDocument manifestDocument = JsonDocument.Parse(jsonContent);
+                                JsonElement manifestContent = manifestDocument.RootElement;
 
                                 // Only collect the item when requested
                                 if (check)

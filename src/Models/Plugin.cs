@@ -82,7 +82,8 @@ namespace SyvaRo.Models
                         var jsonString = File.ReadAllText(manifestPath);
                         // GetProperty is case-sensitive and throws when a key is absent. The catch
                         // then leaves Current as it was.
-                        var manifestJson = JsonDocument.Parse(jsonString).RootElement;
+                        using var manifestDocument = JsonDocument.Parse(jsonString);
+                        var manifestJson = manifestDocument.RootElement;
 
                         Current = new PluginData
                         {

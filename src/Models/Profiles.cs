@@ -34,7 +34,8 @@ namespace SyvaRo.Models
                             {
                                 // Read and parse the manifest.json file
                                 string jsonContent = File.ReadAllText(manifestFilePath);
-                                JsonElement manifestContent = JsonDocument.Parse(jsonContent).RootElement;
+                                using JsonDocument manifestDocument = JsonDocument.Parse(jsonContent);
+                                JsonElement manifestContent = manifestDocument.RootElement;
 
                                 // Verify if the item was installed by this plugin
                                 if (manifestContent.TryGetProperty("InstalledByPluginUUID", out JsonElement prop) && prop.GetString() == "com.ralnevik.blender")
