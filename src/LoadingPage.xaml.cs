@@ -258,7 +258,9 @@ OS: {Shared.platform}
                 catch (Exception e)
                 {
                     // Covers network errors from GetStringAsync and malformed JSON from
-                    // Deserialize alike.
+                    // Deserialize alike. Data stored before a later failure is dropped, so that
+                    // the retry fills the plugin data and images again.
+                    Shared.BlenderJsonData = null;
                     if (!hasLoggedErrorOnce)
                     {
                         Shared.AppLogger.LogError("Downloading product data: FAILED", e);
