@@ -57,8 +57,8 @@ namespace SyvaRo
             {
                 // The picker result is parsed as a URI so LocalPath yields a plain file-system
                 // path; an absolute path such as C:\Extras comes back unchanged.
-                var Uri = new Uri(folder_result);
-                Shared.userDownloadPath = Uri.LocalPath;
+                var folderUri = new Uri(folder_result);
+                Shared.userDownloadPath = folderUri.LocalPath;
                 ButtonOpenFolder.Text = Shared.userDownloadPath ?? "";
                 // Copy into the config before writing so the saved file holds the new folder.
                 Shared.config.DownloadFolder = Shared.userDownloadPath;

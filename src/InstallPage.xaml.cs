@@ -64,7 +64,7 @@ namespace SyvaRo
         string backgroundImageSrc;
         bool forceListProfilesUpdate = false;
         bool isProfilePageActive = false;
-        bool isLinksPageActive = false;
+        bool isIconsPageActive = false;
 
         List<InstalledResource> prevIcons = new List<InstalledResource>();
         List<InstalledResource> currentIcons = new List<InstalledResource>();
@@ -580,7 +580,7 @@ namespace SyvaRo
                 HorizontalOptions = LayoutOptions.Start
             };
 
-            var folderDescriptionLabel1 = new Label
+            var folderDescriptionLabel = new Label
             {
                 Text = "Download Folder:",
                 HorizontalOptions = LayoutOptions.Start,
@@ -707,7 +707,7 @@ namespace SyvaRo
                     {
                         titleLabel,
                         infoLabel,
-                        folderDescriptionLabel1,
+                        folderDescriptionLabel,
                         changeFolderLayout,
                         layoutProfileStackLayout
                     }
@@ -937,7 +937,7 @@ namespace SyvaRo
                 HorizontalOptions = LayoutOptions.Start
             };
 
-            var folderDescriptionLabel1 = new Label
+            var folderDescriptionLabel = new Label
             {
                 Text = "Download Folder:",
                 HorizontalOptions = LayoutOptions.Start,
@@ -1019,9 +1019,9 @@ namespace SyvaRo
 
             layoutBackButton.Clicked += (s, e) =>
             {
-                // isLinksPageActive is the flag that keeps the icon poll running. The links page
-                // uses isMakeLinksPageActive instead. Back here is not gated on the plugin step.
-                this.isLinksPageActive = false;
+                // Clearing isIconsPageActive ends the icon poll. Back here is not gated on the
+                // plugin step.
+                this.isIconsPageActive = false;
                 _currentStep--;
                 LoadStep();
             };
@@ -1031,7 +1031,7 @@ namespace SyvaRo
             {
                 // Cleared before navigating so the pending icon poll does not reschedule itself.
                 // The route is absolute, so it leaves the wizard.
-                this.isLinksPageActive = false;
+                this.isIconsPageActive = false;
 
                 // Navigate to login page
                 await Shell.Current.GoToAsync("//LoginPage");
@@ -1044,7 +1044,7 @@ namespace SyvaRo
             }
 
             // Must be true before CheckIconsState, or the loop would stop after its first delay.
-            isLinksPageActive = true;
+            isIconsPageActive = true;
 
             // Forces the first build. prevIcons may still hold the list from an earlier visit, and
             // ListIcons is a fresh, empty layout.
@@ -1053,7 +1053,7 @@ namespace SyvaRo
         }
 
         /// <summary>
-        /// Repeats the icon check every 4000 ms while isLinksPageActive is true.
+        /// Repeats the icon check every 4000 ms while isIconsPageActive is true.
         /// </summary>
         private async void RestartCheckIconsState()
         {
@@ -1061,7 +1061,7 @@ namespace SyvaRo
             await Task.Delay(4000);
 
             // If still on icons page, run it again
-            if (isLinksPageActive)
+            if (isIconsPageActive)
             {
                 CheckIconsState();
             }

@@ -359,8 +359,8 @@ OS: {Shared.platform}
                             WriteIndented = true,
                             PropertyNameCaseInsensitive = true
                         };
-                        string serializedDeviceList = JsonSerializer.Serialize(Shared.userData, options);
-                        Trace.WriteLine("Session Login user data: " + serializedDeviceList);
+                        string serializedUserData = JsonSerializer.Serialize(Shared.userData, options);
+                        Trace.WriteLine("Session Login user data: " + serializedUserData);
                     }
 
                     await Shell.Current.GoToAsync("//HomePage");

@@ -44,16 +44,16 @@ namespace SyvaRo.Models
                         // Uses one star row for the preview and name, and a fixed 60-unit row for
                         // the download controls, so every card keeps its button area at the same
                         // height.
-                        var br = new Grid();
-                        br.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-                        br.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-                        br.RowDefinitions.Add(new RowDefinition { Height = 60 });
-                        br.Padding = 4;
-                        MainHolder.Content = br;
+                        var grid = new Grid();
+                        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+                        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
+                        grid.RowDefinitions.Add(new RowDefinition { Height = 60 });
+                        grid.Padding = 4;
+                        MainHolder.Content = grid;
 
                         // Master Stack
                         var ms = new VerticalStackLayout { Spacing = 4 };
-                        br.Add(ms, 0, 0);
+                        grid.Add(ms, 0, 0);
 
                         // Bottom Stack
                         var bs = new VerticalStackLayout
@@ -63,7 +63,7 @@ namespace SyvaRo.Models
                         };
                         // The bottom stack is set to End, so the label, bar and button sit at the
                         // bottom of the 60-unit row.
-                        br.Add(bs, 0, 1);
+                        grid.Add(bs, 0, 1);
 
                         // Info Holder
                         var infoHolder = new Border
@@ -83,14 +83,14 @@ namespace SyvaRo.Models
 
                         // Type must be non-null. Underscores become spaces, and TextTransform then
                         // uppercases the text, so "rig_pack" shows as "RIG PACK".
-                        var ap_name = new Label { Text = ap.Type.Replace('_',' ') };
-                        ap_name.HorizontalOptions = LayoutOptions.Fill;
-                        ap_name.TextTransform = TextTransform.Uppercase;
-                        ap_name.HorizontalTextAlignment = TextAlignment.Center;
-                        ap_name.TextColor = Colors.Black;
-                        ap_name.FontSize = 8;
-                        ap_name.FontAttributes = FontAttributes.Bold;
-                        infoHolder.Content = ap_name;
+                        var ap_type = new Label { Text = ap.Type.Replace('_',' ') };
+                        ap_type.HorizontalOptions = LayoutOptions.Fill;
+                        ap_type.TextTransform = TextTransform.Uppercase;
+                        ap_type.HorizontalTextAlignment = TextAlignment.Center;
+                        ap_type.TextColor = Colors.Black;
+                        ap_type.FontSize = 8;
+                        ap_type.FontAttributes = FontAttributes.Bold;
+                        infoHolder.Content = ap_type;
 
                         // The preview starts disabled and is enabled further down only when
                         // ap.Page is non-empty, so its command only runs for packs with a page.
@@ -136,9 +136,9 @@ namespace SyvaRo.Models
                             prev.IsEnabled = true;
                         }
 
-                        var ap_name2 = new Label { Text = ap.Name };
-                        ap_name2.HorizontalOptions = LayoutOptions.Start;
-                        ms.Children.Add(ap_name2);
+                        var ap_name = new Label { Text = ap.Name };
+                        ap_name.HorizontalOptions = LayoutOptions.Start;
+                        ms.Children.Add(ap_name);
 
                         var ap_version = new Label { Text = "" };
                         ap_version.IsVisible = false;
