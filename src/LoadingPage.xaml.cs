@@ -107,8 +107,7 @@ OS: {Shared.platform}
                     {
                         if (!hasLoggedErrorOnce)
                         {
-                            string messageLog = "Checking Stream Deck installation: FAILED";
-                            Shared.AppLogger.LogError(messageLog);
+                            Shared.AppLogger.LogError("Checking Stream Deck installation: FAILED");
                             SetErrorMessage("Checking Stream Deck installation: FAILED" + "\n" +
                                 "Stream Deck is not installed. The software is designed to connect the Stream Deck application with the Blender 3D program. It requires Elgato Stream Deck app version 6.5 or higher to be installed.",
                                 "Open Stream Deck Download Webpage",

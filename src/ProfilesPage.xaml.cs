@@ -84,7 +84,7 @@ public partial class ProfilesPage : ContentPage
 
     private async void ChangeBackgroundImage()
     {
-        background_image.Source = (ImageSource)background_imageSrc;
+        background_image.Source = background_imageSrc;
         // Each rebuild restarts the fade from invisible to 0.75 opacity over 800 ms.
         background_image.Opacity = 0;
         await background_image.FadeTo(0.75, 800);

@@ -94,7 +94,7 @@ namespace SyvaRo.Models
                     Spacing = 10
                 };
 
-                // Step 1: Create ActivityIndicator
+                // Create ActivityIndicator
                 var busyIndicator = new ActivityIndicator
                 {
                     IsRunning = true,
@@ -102,14 +102,14 @@ namespace SyvaRo.Models
                     Color = Colors.Orange
                 };
 
-                // Step 2: Create Button
+                // Create Button
                 var button = new Button
                 {
                     Text = "Remove from " + blenderLink.Link,
                     WidthRequest = -1
                 };
 
-                // Step 3: Set Button's Command
+                // Set Button's Command
                 button.Command = new Command(async (parameter) =>
                 {
                     // Explicitly cast parameter to a Tuple<string, Button, ActivityIndicator>
@@ -144,10 +144,10 @@ namespace SyvaRo.Models
                 // Set the CommandParameter as a Tuple
                 button.CommandParameter = Tuple.Create(blenderLink.Link, button, busyIndicator);
 
-                // Step 4: Set Button Style
+                // Set Button Style
                 button.Style = (Style)Application.Current.Resources["RedButton"];
 
-                // Step 5: Add Button and ActivityIndicator to HorizontalStackLayout
+                // Add Button and ActivityIndicator to HorizontalStackLayout
                 horizontalStackLayout.Children.Add(button);
                 horizontalStackLayout.Children.Add(busyIndicator);
 

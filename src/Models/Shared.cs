@@ -94,7 +94,6 @@ internal class Shared
 
         ralnevikAppDataPath_blender_config = Path.Combine(Shared.ralnevikAppDataPath_blender, "config.json");
         ralnevikAppDataPath_blender_images = Path.Combine(Shared.ralnevikAppDataPath_blender, "Images");
-        ralnevikAppDataPath_blender_images = Path.Combine(Shared.ralnevikAppDataPath_blender, "Images");
         ralnevikAppDataPath_blender_log = Path.Combine(Shared.ralnevikAppDataPath_blender, "log.txt");
     }
 

@@ -143,8 +143,7 @@ namespace SyvaRo.Models
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = JsonSerializer.Deserialize<NewletterCheck>(json);
-                    return result;
+                    return JsonSerializer.Deserialize<NewletterCheck>(json);
                 }
                 else
                 {
@@ -302,8 +301,7 @@ namespace SyvaRo.Models
                 if (Shared.isDebug)
                     System.Diagnostics.Trace.WriteLine("[MAUI Debug] Received subscription status JSON: " + jsonResponse);
                 // A 2xx body consisting of the JSON literal null is returned as null.
-                var result = JsonSerializer.Deserialize<SubscriptionStatusResponse>(jsonResponse);
-                return result;
+                return JsonSerializer.Deserialize<SubscriptionStatusResponse>(jsonResponse);
             }
             catch (HttpRequestException httpEx)
             {
@@ -434,7 +432,7 @@ namespace SyvaRo.Models
                 var currentLevelLabel = new Label
                 {
                     Text = Shared.userData.MemberLevelAlias,
-                    TextColor = (Shared.userData.IsPro == false) ? (Color)Colors.White : (Color)Colors.Black,
+                    TextColor = (Shared.userData.IsPro == false) ? Colors.White : Colors.Black,
                     FontAttributes = FontAttributes.Bold,
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Center,
@@ -446,7 +444,7 @@ namespace SyvaRo.Models
                 {
                     Padding = new Thickness(10),
                     StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 10 },
-                    BackgroundColor = (Shared.userData.IsPro) ? (Color)Application.Current.Resources["Gold"] : (Color)Colors.Black,
+                    BackgroundColor = (Shared.userData.IsPro) ? (Color)Application.Current.Resources["Gold"] : Colors.Black,
                     Content = currentLevelLabel,
                     VerticalOptions = LayoutOptions.Center,
                     HorizontalOptions = LayoutOptions.End
